@@ -1,0 +1,18 @@
+using UnityEngine;
+using BepInEx;
+using Dismemberment;
+
+namespace Dismemberment
+{
+    internal enum WoundTier
+    {
+        Cut = 0,
+        DeepCut = 1,
+    }
+
+    internal struct DamageState
+    {
+        internal float HealthBefore;
+        internal bool Valid;
+    }
+}
