@@ -108,13 +108,13 @@ namespace Dismemberment
 
             PrefabInfo info = CreatureTiers.InfoFor(character);
             CreatureTier tier = CreatureTiers.TierOf(character, info);
-            if (tier == CreatureTier.Skip)
+            if (tier == CreatureTier.None)
             {
                 return;
             }
 
             GateResult gate = WoundGate.Classify(hit, character);
-            if (gate == GateResult.NotForUs)
+            if (gate == GateResult.None)
             {
                 // No blood by design.
                 return;
@@ -149,7 +149,7 @@ namespace Dismemberment
                 return;
             }
 
-            WoundTier wound = fraction > DmConfig.DeepCutThreshold.Value ? WoundTier.Cut : WoundTier.Scratch;
+            WoundTier wound = fraction > DmConfig.DeepCutThreshold.Value ? WoundTier.Cut : WoundTier.DeepCut;
             WoundMarks.AddFromHit(character, info, hit, wound, "owner");
         }
 
@@ -191,7 +191,7 @@ namespace Dismemberment
 
                 PrefabInfo info = CreatureTiers.InfoFor(__instance);
                 CreatureTier tier = CreatureTiers.TierOf(__instance, info);
-                if (tier == CreatureTier.Skip)
+                if (tier == CreatureTier.None)
                 {
                     return;
                 }
@@ -224,7 +224,7 @@ namespace Dismemberment
                 }
 
                 GateResult gate = WoundGate.Classify(scaled, __instance);
-                if (gate == GateResult.NotForUs)
+                if (gate == GateResult.None)
                 {
                     return;
                 }
@@ -264,7 +264,7 @@ namespace Dismemberment
                     return;
                 }
 
-                WoundTier wound = fraction > DmConfig.DeepCutThreshold.Value ? WoundTier.Cut : WoundTier.Scratch;
+                WoundTier wound = fraction > DmConfig.DeepCutThreshold.Value ? WoundTier.Cut : WoundTier.DeepCut;
                 WoundMarks.AddFromHit(__instance, info, hit, wound, "attacker");
             }
             catch (Exception e)

@@ -53,7 +53,7 @@ namespace Dismemberment
             {
                 if (harmony != null)
                 {
-                    harmony.UnpatchSelf();
+                    harmony.UnpatchAll(Guid);
                 }
             }
             catch (Exception e)
@@ -154,6 +154,8 @@ namespace Dismemberment
                 WoundBleed.ClearAll();
                 BodyCut.ClearAll();
                 SwingTracker.ClearAll();
+                RestRig.ClearCache();
+                MeshData.ClearCache();
             }
             catch (Exception e)
             {

@@ -17,9 +17,9 @@ namespace Dismemberment
                 if (target.IsPlayer() || target.IsBoss())
                     return false;
                 PrefabInfo info = CreatureTiers.InfoFor(target);
-                if (CreatureTiers.TierOf(target, info) == AmpTier.None)
+                if (CreatureTiers.TierOf(target, info) == CreatureTier.None)
                     return false;
-                return WoundGate.Classify(hit, target) != WoundCause.None;
+                return WoundGate.Classify(hit, target) != GateResult.None;
             }
             catch (System.Exception) { return false; }
         }

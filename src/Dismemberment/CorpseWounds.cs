@@ -33,7 +33,7 @@ namespace Dismemberment
         internal static void SnapshotOnDeath(Character character)
         {
             Current = null;
-            WoundCarrier carrier = WoundMarks.CarrierFor(character);
+            WoundCarrier carrier = WoundMarks.CarrierFor(character, null, false);
             if (carrier == null)
                 return;
 

@@ -165,7 +165,7 @@ namespace Dismemberment
             if (target.IsPlayer()) return "Players are never wounded by this mod.";
 
             WoundTier tier = args.Length > 1 && args[1].StartsWith("d", StringComparison.OrdinalIgnoreCase)
-                ? WoundTier.Deep
+                ? WoundTier.DeepCut
                 : WoundTier.Cut;
             PrefabInfo info = CreatureTiers.InfoFor(target);
 
