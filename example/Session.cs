@@ -47,6 +47,8 @@ namespace Example
                 case "equip":
                     var item = new ItemDrop.ItemData();
                     item.m_shared.m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(words[1], true);
+                    if (item.m_shared.m_itemType.ToString().Contains("Weapon"))
+                        item.m_dropPrefab = World.Prefab("SwordIron");
                     Player.EquipItem(item, true);
                     Say("Equipped " + item.m_shared.m_itemType + ".");
                     break;

@@ -62,6 +62,7 @@ namespace Example
             Creature("Draugr", "$enemy_draugr", draugrRagdoll, true);
             Creature("Troll", "$enemy_troll", trollRagdoll, false);
             Creature("Charred_Melee", "$enemy_charred_melee", null, true);
+            Sword();
             Localization.instance.m_translations["enemy_draugr"] = "Draugr";
             Localization.instance.m_translations["enemy_troll"] = "Troll";
             Localization.instance.m_translations["enemy_charred_melee"] = "Charred Warrior";
@@ -240,6 +241,20 @@ namespace Example
             root.AddComponent<global::Ragdoll>();
             ZNetScene.instance.m_prefabs.Add(root);
             return root;
+        }
+
+        // A blade whose trail joints run from the grip to the tip.
+        private void Sword()
+        {
+            var sword = new GameObject("SwordIron");
+            sword.transform.SetParent(prefabRoot, false);
+            var trail = sword.AddComponent<MeleeWeaponTrail>();
+            trail._base = new GameObject("_base").transform;
+            trail._base.SetParent(sword.transform, false);
+            trail._tip = new GameObject("_tip").transform;
+            trail._tip.SetParent(sword.transform, false);
+            trail._tip.localPosition = new Vector3(0.9f, 0f, 0f);
+            ZNetScene.instance.m_prefabs.Add(sword);
         }
 
         private Player MakePlayer()

@@ -164,12 +164,38 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_rightItem;
     protected ItemDrop.ItemData m_hiddenRightItem;
     private float attackUntil;
+    private bool swinging;
+    private Quaternion armRest;
 
     protected override void Awake()
     {
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
         m_zanim = GetComponent<ZSyncAnimation>();
+    }
+
+    // A plain attack animation: the right arm sweeps across the body while the attack lasts.
+    protected override void Update()
+    {
+        base.Update();
+        Transform hand = m_visEquipment != null ? m_visEquipment.m_rightHand : null;
+        Transform arm = hand != null && hand.parent != null ? hand.parent.parent : null;
+        if (arm == null)
+            return;
+        if (!swinging && InAttack())
+        {
+            swinging = true;
+            armRest = arm.localRotation;
+        }
+        if (!swinging)
+            return;
+        float t = 1f - (attackUntil - Time.time) / m_attackSeconds;
+        arm.localRotation = armRest * Quaternion.Euler(0f, Mathf.Lerp(-70f, 70f, t), 0f);
+        if (!InAttack())
+        {
+            swinging = false;
+            arm.localRotation = armRest;
+        }
     }
 
     public VisEquipment GetVisEquipment()
@@ -191,6 +217,8 @@ public class Humanoid : Character
     {
         m_rightItem = item;
         m_hiddenRightItem = null;
+        if (m_visEquipment != null)
+            m_visEquipment.SetRightItem(item != null ? item.m_dropPrefab : null);
         return true;
     }
 
@@ -207,11 +235,8 @@ public class Humanoid : Character
             return;
         m_hiddenRightItem = m_rightItem;
         m_rightItem = null;
-    }
-
-    protected bool HaveHiddenItems()
-    {
-        return m_hiddenRightItem != null;
+        if (m_visEquipment != null)
+            m_visEquipment.SetRightItem(null);
     }
 
     protected void SetupAnimationState()
@@ -297,10 +322,10 @@ public class Player : Humanoid
             StartAttack(null, false);
         if (ZInput.GetButtonDown("Hide"))
         {
-            if (HaveHiddenItems())
-                ShowHandItems(false, true);
-            else
+            if (m_rightItem != null)
                 HideHandItems(false, true);
+            else
+                ShowHandItems(false, true);
         }
     }
 
@@ -423,12 +448,20 @@ public class VisEquipment : MonoBehaviour
     public Transform m_rightHand;
     public Transform m_leftHand;
     private GameObject m_rightItemInstance;
+
+    // The equipped item's model in the right hand, as the game shows it.
+    public void SetRightItem(GameObject prefab)
+    {
+        if (m_rightItemInstance != null)
+            Destroy(m_rightItemInstance);
+        m_rightItemInstance = prefab != null ? Instantiate(prefab, m_rightHand, false) : null;
+    }
 }
 
 public class MeleeWeaponTrail : MonoBehaviour
 {
-    private Transform _base;
-    private Transform _tip;
+    public Transform _base;
+    public Transform _tip;
 }
 
 public class ZSyncAnimation : MonoBehaviour
@@ -488,6 +521,7 @@ public class ItemDrop : MonoBehaviour
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
+        public GameObject m_dropPrefab;
 
         public enum ItemType
         {
