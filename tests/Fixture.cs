@@ -26,6 +26,7 @@ namespace Dismemberment.Tests
                     Directory.CreateDirectory(Root);
                     Paths.SetGameRoot(Root);
                     session = new Session();
+                    Run("set LogSeverEvents true");
                 }
                 return session;
             }
@@ -55,6 +56,13 @@ namespace Dismemberment.Tests
             return captured.ToString();
         }
 
+        internal static HitData SwordHit(Character target, float slash, Skills.SkillType skill = Skills.SkillType.Swords)
+        {
+            var hit = new HitData { m_hitType = HitData.HitType.PlayerHit, m_skill = skill, m_point = target.GetCenterPoint(), m_dir = Vector3.forward };
+            hit.m_damage.m_slash = slash;
+            return hit;
+        }
+
         internal static T Spawned<T>(string name) where T : Component
         {
             foreach (T c in UnityHost.Objects<T>())
@@ -71,7 +79,8 @@ namespace Dismemberment.Tests
                 if (c != Player)
                     Object.Destroy(c.gameObject);
             foreach (global::Ragdoll r in UnityHost.Objects<global::Ragdoll>())
-                Object.Destroy(r.gameObject);
+                if (r.gameObject.activeInHierarchy)
+                    Object.Destroy(r.gameObject);
             Run("wait 0.1");
         }
     }
