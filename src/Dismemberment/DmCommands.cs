@@ -200,7 +200,7 @@ namespace Dismemberment
             Vector3 hit = target.GetCenterPoint();
 
             if (string.IsNullOrEmpty(wanted) && info.Rows.Count == 0)
-                return "Refused: " + info.Name + " has no rows in example.valheim.dismemberment.bones.txt (name a bone: dm_sever <bone>).";
+                return "Refused: " + info.Name + " has no rows in " + BoneTable.FileName + " (name a bone: dm_sever <bone>).";
 
             BoneRow row;
             Transform bone;
