@@ -9,7 +9,7 @@ namespace Example
         public static void Main(string[] args)
         {
             var session = new Session(args.Contains("--blood-pack"));
-            System.Console.WriteLine("> Ready. Type console commands (dm_status, ...), spawn, look, hit, press, equip, set, wait or quit.");
+            System.Console.WriteLine("> Ready. Type console commands (dm_status, ...), spawn, look, hit, press, equip, set, leave, wait or quit.");
             string line;
             while ((line = System.Console.ReadLine()) != null && session.Run(line))
             {

@@ -1,4 +1,4 @@
-// The stand-in game session's lines: console commands, spawn, look, hit, press, equip, set, wait.
+// The stand-in game session's lines: console commands, spawn, look, hit, press, equip, set, leave, wait.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -54,6 +54,9 @@ namespace Example
                     break;
                 case "set":
                     Set(words[1], string.Join(" ", words.Skip(2)));
+                    break;
+                case "leave":
+                    Leave();
                     break;
                 case "wait":
                     UnityHost.RunSeconds(Number(words[1]));
@@ -168,6 +171,17 @@ namespace Example
             else
                 Input.Press(Enum.Parse<KeyCode>(what, true));
             Say("Pressed " + what + ".");
+        }
+
+        // The world goes away (its ZNet is destroyed) for a few frames, then a new one comes up, as on
+        // leaving to the menu and joining again.
+        private void Leave()
+        {
+            GameObject main = ZNet.instance.gameObject;
+            Object.Destroy(ZNet.instance);
+            UnityHost.RunSeconds(0.1f);
+            main.AddComponent<ZNet>();
+            Say("Left the world and joined again.");
         }
 
         // As the settings window does: the entry's value is set through ConfigEntryBase.BoxedValue.

@@ -17,8 +17,8 @@ namespace Dismemberment.Tests
             Assert.Contains("apply Draugr_ragdoll bone=LeftArm fresh=True", Game.Run("wait 2"));
             Transform arm = Game.Spawned<global::Ragdoll>("Draugr_ragdoll").GetComponentsInChildren<Transform>().First(t => t.name == "LeftArm");
             Assert.True(arm.localScale.x < 0.01f);
-            Transform limb = Game.Spawned<Transform>("Dismemberment_Limb_LeftArm");
-            Assert.True(limb.position.y < 0.6f);
+            SeveredLimb limb = Game.Spawned<SeveredLimb>("Dismemberment_Limb_LeftArm");
+            Assert.True(limb.Collider.bounds.min.y < 0.1f);
             Assert.Contains("limbs 1, guts 0, splashes 1", Game.Run("dm_status"));
         }
 
