@@ -81,7 +81,6 @@ namespace Unity.Collections
             }
         }
 
-        public bool IsCreated { get { return items != null; } }
         public int Length { get { return Items.Length; } }
 
         public T this[int index]

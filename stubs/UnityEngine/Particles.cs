@@ -67,7 +67,6 @@ namespace UnityEngine
         public Vector3 intersection => m_Intersection;
         public Vector3 normal => m_Normal;
         public Vector3 velocity => m_Velocity;
-        public Component colliderComponent => m_Collider;
     }
 
     public class ParticleSystemRenderer : Renderer

@@ -371,12 +371,8 @@ namespace UnityEngine
 
         public void SetTextureOffset(string name, Vector2 value) { offsets[Shader.PropertyToID(name)] = value; }
         public void SetTextureScale(string name, Vector2 value) { scales[Shader.PropertyToID(name)] = value; }
-        public Vector2 GetTextureOffset(string name) { Vector2 v; return offsets.TryGetValue(Shader.PropertyToID(name), out v) ? v : Vector2.zero; }
-        public Vector2 GetTextureScale(string name) { Vector2 v; return scales.TryGetValue(Shader.PropertyToID(name), out v) ? v : Vector2.one; }
 
-        public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
@@ -397,8 +393,6 @@ namespace UnityEngine
         public void Clear() { values.Clear(); }
         public void SetColor(int nameID, Color value) { values[nameID] = value; }
         public void SetFloat(int nameID, float value) { values[nameID] = value; }
-        public Color GetColor(int nameID) { object v; return values.TryGetValue(nameID, out v) && v is Color ? (Color)v : default(Color); }
-        public float GetFloat(int nameID) { object v; return values.TryGetValue(nameID, out v) && v is float ? (float)v : 0f; }
 
         internal MaterialPropertyBlock Copy()
         {
@@ -453,12 +447,6 @@ namespace UnityEngine
             if (colors == null || colors.Length != pixels.Length)
                 throw new System.ArgumentException("SetPixels32 called with invalid number of pixels in the array");
             pixels = (Color32[])colors.Clone();
-        }
-
-        public Color32[] GetPixels32()
-        {
-            Read();
-            return (Color32[])pixels.Clone();
         }
 
         // Uploads the pixels; with makeNoLongerReadable the CPU copy can no longer be read.

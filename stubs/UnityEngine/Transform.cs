@@ -136,19 +136,9 @@ namespace UnityEngine
             return rotation * d;
         }
 
-        public Vector3 TransformVector(Vector3 v)
-        {
-            return localToWorldMatrix.MultiplyVector(v);
-        }
-
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             return worldToLocalMatrix.MultiplyPoint3x4(p);
-        }
-
-        public Vector3 InverseTransformDirection(Vector3 d)
-        {
-            return Quaternion.Inverse(rotation) * d;
         }
 
         public Vector3 forward

@@ -91,11 +91,6 @@ public class ZDO
         return owner == m_sessionID;
     }
 
-    public long GetOwner()
-    {
-        return owner;
-    }
-
     // Host entry: give the object to another peer.
     public void SetOwner(long uid)
     {
@@ -214,7 +209,6 @@ public class ZPackage
     public long ReadLong() { return reader.ReadInt64(); }
     public float ReadSingle() { return reader.ReadSingle(); }
     public byte ReadByte() { return reader.ReadByte(); }
-    public bool ReadBool() { return reader.ReadBoolean(); }
     public string ReadString() { return reader.ReadString(); }
 
     public Vector3 ReadVector3()
