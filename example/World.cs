@@ -259,7 +259,28 @@ namespace Example
 
         private Player MakePlayer()
         {
-            var root = new GameObject("Player");
+            Player player = PlayerBody("Player");
+            var eye = new GameObject("Camera");
+            eye.transform.SetParent(player.transform, false);
+            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            eye.AddComponent<Camera>();
+            global::Player.m_localPlayer = player;
+            return player;
+        }
+
+        // Another peer's player, from the same rig, standing at the point; its ZDO is owned by that peer.
+        public Player AddPeerPlayer(Vector3 at)
+        {
+            Player peer = PlayerBody("PeerPlayer");
+            peer.m_playerName = "Peer";
+            peer.transform.position = at;
+            peer.GetComponent<ZNetView>().GetZDO().SetOwner(PeerSession);
+            return peer;
+        }
+
+        private static Player PlayerBody(string name)
+        {
+            var root = new GameObject(name);
             root.layer = LayerMask.NameToLayer("character");
             root.AddComponent<ZNetView>();
             var capsule = root.AddComponent<CapsuleCollider>();
@@ -271,12 +292,7 @@ namespace Example
             vis.m_rightHand = bones["RightHand"];
             vis.m_leftHand = bones["LeftHand"];
             root.AddComponent<ZSyncAnimation>();
-            var eye = new GameObject("Camera");
-            eye.transform.SetParent(root.transform, false);
-            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-            eye.AddComponent<Camera>();
-            global::Player.m_localPlayer = root.AddComponent<Player>();
-            return global::Player.m_localPlayer;
+            return root.AddComponent<Player>();
         }
     }
 }
