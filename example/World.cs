@@ -189,17 +189,24 @@ namespace Example
 
         // ---- prefabs ------------------------------------------------------------------------
 
-        private GameObject Creature(string name, string displayName, GameObject ragdoll, bool readable)
+        // A character's root: network view, capsule and the skinned rig.
+        private static GameObject Body(string name, Transform parent, bool readable, out Dictionary<string, Transform> bones)
         {
             var root = new GameObject(name);
-            root.transform.SetParent(prefabRoot, false);
+            root.transform.SetParent(parent, false);
             root.layer = LayerMask.NameToLayer("character");
             root.AddComponent<ZNetView>();
             var capsule = root.AddComponent<CapsuleCollider>();
             capsule.center = new Vector3(0f, 1f, 0f);
             capsule.height = 2f;
             capsule.radius = 0.4f;
-            Visual(root.transform, readable, out _);
+            Visual(root.transform, readable, out bones);
+            return root;
+        }
+
+        private GameObject Creature(string name, string displayName, GameObject ragdoll, bool readable)
+        {
+            GameObject root = Body(name, prefabRoot, readable, out _);
             root.AddComponent<CharacterDrop>();
             var character = root.AddComponent<Character>();
             character.m_name = displayName;
@@ -280,14 +287,7 @@ namespace Example
 
         private static Player PlayerBody(string name)
         {
-            var root = new GameObject(name);
-            root.layer = LayerMask.NameToLayer("character");
-            root.AddComponent<ZNetView>();
-            var capsule = root.AddComponent<CapsuleCollider>();
-            capsule.center = new Vector3(0f, 1f, 0f);
-            capsule.height = 2f;
-            capsule.radius = 0.4f;
-            Visual(root.transform, true, out Dictionary<string, Transform> bones);
+            GameObject root = Body(name, null, true, out Dictionary<string, Transform> bones);
             var vis = root.AddComponent<VisEquipment>();
             vis.m_rightHand = bones["RightHand"];
             vis.m_leftHand = bones["LeftHand"];
