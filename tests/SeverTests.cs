@@ -127,38 +127,7 @@ namespace Dismemberment.Tests
         [Fact]
         public void SlicerBindsEachSideToItsOwnBonesAndClosesTheCut()
         {
-            var positions = new List<Vector3>();
-            var triangles = new List<int>();
-            var counts = new List<byte>();
-            var weights = new List<BoneWeight1>();
-            Vector3[] corners = { new Vector3(-0.2f, 0f, -0.2f), new Vector3(0.2f, 0f, -0.2f), new Vector3(0.2f, 0f, 0.2f), new Vector3(-0.2f, 0f, 0.2f) };
-            const int rows = 9;
-            for (int r = 0; r < rows; r++)
-                foreach (Vector3 c in corners)
-                {
-                    float y = r / (rows - 1f);
-                    positions.Add(c + Vector3.up * y);
-                    float upper = Mathf.Clamp01((y - 0.25f) * 2f);
-                    counts.Add(upper > 0f && upper < 1f ? (byte)2 : (byte)1);
-                    if (upper < 1f)
-                        weights.Add(new BoneWeight1 { boneIndex = 0, weight = 1f - upper });
-                    if (upper > 0f)
-                        weights.Add(new BoneWeight1 { boneIndex = 1, weight = upper });
-                }
-            for (int r = 0; r + 1 < rows; r++)
-                for (int k = 0; k < 4; k++)
-                {
-                    int a = r * 4 + k, b = r * 4 + (k + 1) % 4;
-                    triangles.AddRange(new[] { a, a + 4, b, b, a + 4, b + 4 });
-                }
-            triangles.AddRange(new[] { 0, 1, 2, 0, 2, 3 });
-            int top = (rows - 1) * 4;
-            triangles.AddRange(new[] { top, top + 2, top + 1, top, top + 3, top + 2 });
-            var mesh = new Mesh { name = "slicer_box" };
-            mesh.SetVertices(positions);
-            mesh.SetTriangles(triangles, 0);
-            mesh.bindposes = new[] { Matrix4x4.identity, Matrix4x4.identity };
-            mesh.SetBoneWeights(new NativeArray<byte>(counts.ToArray(), Allocator.Temp), new NativeArray<BoneWeight1>(weights.ToArray(), Allocator.Temp));
+            Mesh mesh = Column(9, 0f, 1f, 0, 1, new[] { Matrix4x4.identity, Matrix4x4.identity });
 
             var input = new SliceInput
             {
@@ -194,6 +163,61 @@ namespace Dismemberment.Tests
                 for (int k = 0; k < perVertex[v]; k++)
                     Assert.True(all[w + k].boneIndex == side || all[w + k].weight == 0f);
             }
+        }
+
+        [Fact]
+        public void BodyCutCapsTheCutOnlyOnSkinsOfSixtyVerticesOrMore()
+        {
+            SkinnedMeshRenderer skin = Game.Session.World.Prefab("Draugr_ragdoll").GetComponentInChildren<SkinnedMeshRenderer>(true);
+            Mesh saved = skin.sharedMesh;
+            try
+            {
+                skin.sharedMesh = Column(14, 1f, 0.6f, 0, 2, saved.bindposes);
+                Assert.Matches("cut Draugr_ragdoll .* split=[1-9]\\d* caps=0 ", Game.Run("spawn Draugr", "dm_cut 0 0 0.5", "wait 0.5"));
+                Game.Clean();
+                skin.sharedMesh = Column(15, 1f, 0.6f, 0, 2, saved.bindposes);
+                Assert.Matches("cut Draugr_ragdoll .* split=[1-9]\\d* caps=[1-9]", Game.Run("spawn Draugr", "dm_cut 0 0 0.5", "wait 0.5"));
+            }
+            finally
+            {
+                skin.sharedMesh = saved;
+            }
+        }
+
+        // A closed square column of rings, skinned from the lower bone at its foot to the upper bone at its top.
+        private static Mesh Column(int rows, float bottom, float height, int lowerBone, int upperBone, Matrix4x4[] bindposes)
+        {
+            var positions = new List<Vector3>();
+            var triangles = new List<int>();
+            var counts = new List<byte>();
+            var weights = new List<BoneWeight1>();
+            Vector3[] corners = { new Vector3(-0.2f, 0f, -0.2f), new Vector3(0.2f, 0f, -0.2f), new Vector3(0.2f, 0f, 0.2f), new Vector3(-0.2f, 0f, 0.2f) };
+            for (int r = 0; r < rows; r++)
+                foreach (Vector3 c in corners)
+                {
+                    float t = r / (rows - 1f);
+                    positions.Add(c + Vector3.up * (bottom + t * height));
+                    float upper = Mathf.Clamp01((t - 0.25f) * 2f);
+                    counts.Add(upper > 0f && upper < 1f ? (byte)2 : (byte)1);
+                    if (upper < 1f)
+                        weights.Add(new BoneWeight1 { boneIndex = lowerBone, weight = 1f - upper });
+                    if (upper > 0f)
+                        weights.Add(new BoneWeight1 { boneIndex = upperBone, weight = upper });
+                }
+            for (int r = 0; r + 1 < rows; r++)
+                for (int k = 0; k < 4; k++)
+                {
+                    int a = r * 4 + k, b = r * 4 + (k + 1) % 4;
+                    triangles.AddRange(new[] { a, a + 4, b, b, a + 4, b + 4 });
+                }
+            int top = (rows - 1) * 4;
+            triangles.AddRange(new[] { 0, 1, 2, 0, 2, 3, top, top + 2, top + 1, top, top + 3, top + 2 });
+            var mesh = new Mesh { name = "column_" + rows };
+            mesh.SetVertices(positions);
+            mesh.SetTriangles(triangles, 0);
+            mesh.bindposes = bindposes;
+            mesh.SetBoneWeights(new NativeArray<byte>(counts.ToArray(), Allocator.Temp), new NativeArray<BoneWeight1>(weights.ToArray(), Allocator.Temp));
+            return mesh;
         }
 
         [Fact]
