@@ -553,6 +553,9 @@ namespace UnityEngine
             List<Collider> own = OwnColliders();
             Vector3 com = CentreOf(own);
             float before = LowestOf(own).y;
+            // Bodies below this one keep their own world pose, as every body in Unity does.
+            var held = GetComponentsInChildren<Rigidbody>(true).Where(b => b != this && !b.isKinematic)
+                .Select(b => (b.transform, b.transform.position, b.transform.rotation)).ToList();
 
             m_Velocity += Physics.Gravity * dt;
             m_Velocity *= 1f / (1f + dt * m_LinearDamping);
@@ -587,6 +590,7 @@ namespace UnityEngine
                 m_Velocity = new Vector3(flat.x, m_Velocity.y, flat.z);
                 m_AngularVelocity *= Mathf.Exp(-RollFriction * dt);
             }
+            foreach ((Transform child, Vector3 at, Quaternion turned) in held) child.SetPositionAndRotation(at, turned);
 
             if (m_Velocity.sqrMagnitude < 0.01f && m_AngularVelocity.sqrMagnitude < 0.04f)
             {
