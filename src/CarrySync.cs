@@ -252,6 +252,7 @@ namespace Dismemberment
                 carrier.Copy = null;
                 carrier.HasCopy = false;
                 carrier.Identity = null;
+                carrier.Hold = ""; // the hand is empty now: a hold naming this limb again takes it back
                 from = "hand";
             }
             else if ((limb = TakeOwnCopy(thrown)) != null)

@@ -169,7 +169,7 @@ namespace Dismemberment
         }
 
         /// <summary>
-        /// Emission rate, written only when it changes noticeably.
+        /// Emission rate, written only when it changes noticeably or stops.
         /// </summary>
         private static void SetRate(Drip drip, float rate)
         {
@@ -177,7 +177,7 @@ namespace Dismemberment
             {
                 return;
             }
-            if (drip.WrittenRate >= 0f && Mathf.Abs(rate - drip.WrittenRate) <= Mathf.Max(0.02f, drip.WrittenRate * 0.05f))
+            if (drip.WrittenRate >= 0f && (rate > 0f || drip.WrittenRate == 0f) && Mathf.Abs(rate - drip.WrittenRate) <= Mathf.Max(0.02f, drip.WrittenRate * 0.05f))
             {
                 return;
             }

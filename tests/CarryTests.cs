@@ -335,6 +335,15 @@ namespace Dismemberment.Tests
             Assert.True(OnTheGround(limb));
             Assert.True(limb.transform.position.x < 2f);
             Assert.True(LimbProps.IsWorldLimb(limb.gameObject));
+
+            // Dropped and picked up again between two reads: the limb is back in its hand.
+            zdo.Set(CarrySync.KeyHold, identity);
+            Game.Run("wait 0.5");
+            zdo.Set(CarrySync.KeyHold, "");
+            zdo.Set(CarrySync.KeyThrow, Release(1, 2, 0, identity, limb.transform.position, Vector3.zero));
+            zdo.Set(CarrySync.KeyHold, identity);
+            Game.Run("wait 0.5");
+            Assert.Same(RightHand(peer), limb.transform.parent);
         }
 
         [Fact]

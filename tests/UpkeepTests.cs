@@ -19,7 +19,7 @@ namespace Dismemberment.Tests
         [Fact]
         public void WoundDripsLeaveOneStainThatGrowsThenShrinksAway()
         {
-            float seconds = DmConfig.DripStainSeconds.Value;
+            float seconds = DmConfig.DripStainSeconds.Value, rate = DmConfig.BleedRate.Value;
             try
             {
                 Game.Run("spawn Draugr 1.5", "hit 10", "wait 3");
@@ -32,10 +32,17 @@ namespace Dismemberment.Tests
 
                 Assert.Contains("bleeding wounds 0, drip stains 0,", Game.Run("set DripStainSeconds 5", "wait 25", "dm_status"));
                 Assert.Empty(Stains());
+
+                // A wound whose flow faded out slowly stops dripping when its time is up.
+                Game.Clean();
+                Game.Run("set BleedRate 0.5", "spawn Draugr 1.5", "hit 10", "wait 40");
+                for (int i = 0; i < 60; i++)
+                    Assert.Contains("drip stains 0,", Game.Run("wait 4", "dm_status"));
             }
             finally
             {
                 DmConfig.DripStainSeconds.Value = seconds;
+                DmConfig.BleedRate.Value = rate;
             }
         }
 

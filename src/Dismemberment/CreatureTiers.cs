@@ -85,6 +85,7 @@ namespace Dismemberment
             {
                 info.RowsVersion = BoneTable.Version;
                 info.Rows = BoneTable.RowsFor(info.Name);
+                info.RadiusByBone.Clear();
             }
 
             if (!info.RagdollResolved)
