@@ -1,5 +1,3 @@
-using Dismemberment;
-
 namespace Dismemberment
 {
     /// <summary>

@@ -861,7 +861,7 @@ namespace Dismemberment
                     gut.ShrinkStart = now;
                 }
 
-                float t = (now - gut.ShrinkStart) / 1f;
+                float t = now - gut.ShrinkStart;
 
                 if (t >= 1f)
                 {

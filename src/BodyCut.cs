@@ -230,7 +230,7 @@ namespace Dismemberment
             HashSet<Transform> stripped = new HashSet<Transform>();
             float within = 0.12f * rig.Size;
             foreach (KeyValuePair<Transform, Matrix4x4> kv in restOf) {
-                Vector3 p = (Vector3)kv.Value.GetColumn(3);
+                Vector3 p = kv.Value.GetColumn(3);
                 if (Mathf.Abs(Vector3.Dot(normal, p - point)) < within) {
                     stripped.Add(kv.Key);
                 }

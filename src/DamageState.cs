@@ -1,6 +1,5 @@
 using UnityEngine;
 using BepInEx;
-using Dismemberment;
 
 namespace Dismemberment
 {

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-using Dismemberment;
-
 namespace Dismemberment
 {
     internal sealed class WoundQuad

@@ -87,7 +87,7 @@ namespace Dismemberment
                 try
                 {
                     skin.vertexBufferTarget |= GraphicsBuffer.Target.Raw;
-                    ((MonoBehaviour)Plugin.Instance).StartCoroutine(ReadSkinnedOutput(skin));
+                    Plugin.Instance.StartCoroutine(ReadSkinnedOutput(skin));
                     text.Append("  skinned output: reading next frames (see the [dm_meshprobe skin] log line)\n");
                 }
                 catch (Exception ex)

@@ -545,7 +545,7 @@ namespace Dismemberment
             }
             if (snap >= 0)
             {
-                build.Count.Add((byte)1);
+                build.Count.Add(1);
                 build.Weights.Add(new BoneWeight1 { boneIndex = snap, weight = 1f });
                 return index;
             }
