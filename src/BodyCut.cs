@@ -492,7 +492,7 @@ namespace Dismemberment
             int[] group = cut.Context != null ? cut.Context.Group : null;
             bool[] firstShow = new bool[2];
             for (int side = 0; side < 2; side++) {
-                if (age < 2.5f || group == null || cut.Pieces == null) {
+                if (age < RollBrake.FreeSeconds || group == null || cut.Pieces == null) {
                     firstShow[side] = true;
                     continue;
                 }

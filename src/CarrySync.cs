@@ -397,7 +397,7 @@ namespace Dismemberment
             if (ZNet.instance == null || time <= 0)
                 return false;
             double age = ZNet.instance.GetTimeSeconds() * 1000 - time;
-            return age < FreshMilliseconds && age > -3000;
+            return age < FreshMilliseconds && age > -FreshMilliseconds;
         }
 
         internal static void Reset()

@@ -91,7 +91,7 @@ namespace Dismemberment
         private static string Status(Terminal.ConsoleEventArgs args)
         {
             var b = new StringBuilder();
-            b.Append("Dismemberment").Append(' ').Append("0.3.0").Append(DmConfig.Enabled.Value ? " (enabled)" : " (DISABLED)").Append('\n');
+            b.Append(Plugin.Name).Append(' ').Append(Plugin.Version).Append(DmConfig.Enabled.Value ? " (enabled)" : " (DISABLED)").Append('\n');
             b.Append("Blood FX: ").Append(BloodFxBundle.Status).Append(DmConfig.UseBloodPack.Value ? "" : " (UseBloodPack off)").Append('\n');
             b.Append("Crimson Blood: ").Append(Compat.CrimsonBloodLoaded ? "loaded" : "not loaded").Append('\n');
             b.Append("Bone table: ").Append(BoneTable.Summary()).Append(" (").Append(BoneTable.FilePath).Append(")\n");

@@ -746,7 +746,7 @@ namespace Dismemberment
                 if (!limb.Stopped && limb.Body != null)
                 {
                     float rolling = now - limb.RollFrom;
-                    limb.Stopped = RollBrake.Apply(limb.Body, rolling, rolling >= 2.5f && RollBrake.Supported(limb.Body, null));
+                    limb.Stopped = RollBrake.Apply(limb.Body, rolling, rolling >= RollBrake.FreeSeconds && RollBrake.Supported(limb.Body, null));
                     if (limb.Stopped) RollBrake.Rest(limb.Body);
                 }
 
