@@ -166,7 +166,7 @@ namespace Dismemberment
 
             // Each skin is cut; one whose cut throws stays whole.
             SliceResult cut = null;
-            int cut_total = 0;
+            int skinsCut = 0;
             SkinBuffer.Clear();
             root.GetComponentsInChildren(false, SkinBuffer);
             for (int si = 0; si < SkinBuffer.Count; si++) {
@@ -180,12 +180,12 @@ namespace Dismemberment
                 if (r == null) {
                     continue;
                 }
-                cut_total++;
+                skinsCut++;
                 if (r.HasCut && (cut == null || r.SplitTriangles > cut.SplitTriangles)) {
                     cut = r;
                 }
             }
-            if (cut_total == 0) {
+            if (skinsCut == 0) {
                 Plugin.LogOnce("bodycut-noskin-" + prefabName, "Dismemberment: no skinned mesh of '" + prefabName + "' could be cut.");
             }
 
@@ -218,7 +218,7 @@ namespace Dismemberment
 
             if (Plugin.LogEvents) {
                 Plugin.Event("cut " + prefabName + " fresh=" + fresh + " ms=" + sw.Elapsed.TotalMilliseconds.ToString("0.0", CultureInfo.InvariantCulture)
-                    + " skins=" + cut_total + " severedBodies=" + severedBodies + "/" + nBody
+                    + " skins=" + skinsCut + " severedBodies=" + severedBodies + "/" + nBody
                     + (cut != null
                         ? " split=" + cut.SplitTriangles + " caps=" + cut.CapTriangles + " loops=" + cut.Loops
                             + " segs=" + cut.Segments + " open=" + cut.OpenDropped + " unseparated=" + cut.Unseparated
@@ -490,24 +490,24 @@ namespace Dismemberment
                 return true;
             }
             int[] group = cut.Context != null ? cut.Context.Group : null;
-            bool[] firstShow = new bool[2];
+            bool[] supported = new bool[2];
             for (int side = 0; side < 2; side++) {
                 if (age < RollBrake.FreeSeconds || group == null || cut.Pieces == null) {
-                    firstShow[side] = true;
+                    supported[side] = true;
                     continue;
                 }
                 // A side counts as supported the instant any of its bodies is.
-                for (int bi = 0; bi < bodies.Length && !firstShow[side]; bi++) {
+                for (int bi = 0; bi < bodies.Length && !supported[side]; bi++) {
                     if (bodies[bi] != null && group[bi] == side
                         && RollBrake.Supported(bodies[bi], cut.Pieces[side])) {
-                        firstShow[side] = true;
+                        supported[side] = true;
                     }
                 }
             }
 
             bool all = true;
             for (int i = 0; i < bodies.Length; i++) {
-                if (!RollBrake.Apply(bodies[i], age, firstShow[group != null ? group[i] : 0])) {
+                if (!RollBrake.Apply(bodies[i], age, supported[group != null ? group[i] : 0])) {
                     all = false;
                 }
             }

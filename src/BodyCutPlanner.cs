@@ -78,14 +78,14 @@ namespace Dismemberment
         // flattened and tilted at random, decides it instead.
         private static void SwingPlane(Character attacker, HitData hit, out Vector3 normal, out Vector3 swing, out string source)
         {
-            Vector3 line, dir;
-            if (attacker != null && SwingTracker.TryGet(attacker, out line, out dir))
+            Vector3 motion, blade;
+            if (attacker != null && SwingTracker.TryGet(attacker, out motion, out blade))
             {
-                Vector3 cross = Vector3.Cross(line, dir);
-                if (cross.sqrMagnitude > 1e-8f && line.sqrMagnitude > 1e-6f)
+                Vector3 cross = Vector3.Cross(motion, blade);
+                if (cross.sqrMagnitude > 1e-8f && motion.sqrMagnitude > 1e-6f)
                 {
                     normal = cross.normalized;
-                    swing = line.normalized;
+                    swing = motion.normalized;
                     source = "blade";
                     return;
                 }
@@ -156,11 +156,11 @@ namespace Dismemberment
 
             // The tilt against the spine is capped so the split stays a cut across the body.
             float maxTilt = Mathf.Clamp(DmConfig.BodyCutMaxTilt.Value, 0f, 75f);
-            float tilt2 = Vector3.Angle(normal, spineDir);
-            if (tilt2 > maxTilt)
+            float spineTilt = Vector3.Angle(normal, spineDir);
+            if (spineTilt > maxTilt)
             {
-                normal = Vector3.RotateTowards(normal, spineDir, (tilt2 - maxTilt) * Mathf.Deg2Rad, 0f).normalized;
-                tilt2 = maxTilt;
+                normal = Vector3.RotateTowards(normal, spineDir, (spineTilt - maxTilt) * Mathf.Deg2Rad, 0f).normalized;
+                spineTilt = maxTilt;
             }
 
             // Reject a cut that does not leave the root body on one side and the head on
@@ -173,11 +173,11 @@ namespace Dismemberment
             plan.Point = mid;
             plan.Normal = normal;
             plan.SpineS = t;
-            plan.Tilt = tilt2;
+            plan.Tilt = spineTilt;
             return true;
         }
 
-        // CreatureCutter.Command's form: a wish instead of a hit's geometry - turn and slant
+        // dm_cut's form: a wish instead of a hit's geometry - turn and slant
         // of a cut at that height along the spine.
         internal static bool Command(RestRig rig, float slant, float turn, float height, out BodyCutPlan plan)
         {

@@ -87,15 +87,15 @@ namespace Dismemberment
             t.position = grip + limb.HangDir * (length * (1f - GripInset));
         }
 
-        // Rotation taking local_dir onto world_dir, with world_hint turning the free spin about
-        // world_dir (for an arm the thumb side; for a leg a neutral forward-ish aim).
+        // Rotation taking localDir onto worldDir, with worldHint turning the free spin about
+        // worldDir (for an arm the thumb side; for a leg a neutral forward-ish aim).
         static Quaternion Orient(Vector3 localDir, Vector3 worldDir, Vector3 worldHint)
         {
             Vector3 up = Mathf.Abs(Vector3.Dot(localDir, Vector3.up)) < 0.9f ? Vector3.up : Vector3.forward;
-            Vector3 hintA = Vector3.ProjectOnPlane(worldHint, worldDir);
-            if (hintA.sqrMagnitude < 1e-6f) hintA = Vector3.ProjectOnPlane(Vector3.forward, worldDir);
-            if (hintA.sqrMagnitude < 1e-6f) hintA = Vector3.ProjectOnPlane(Vector3.right, worldDir);
-            Quaternion world = Quaternion.LookRotation(worldDir, hintA);
+            Vector3 hint = Vector3.ProjectOnPlane(worldHint, worldDir);
+            if (hint.sqrMagnitude < 1e-6f) hint = Vector3.ProjectOnPlane(Vector3.forward, worldDir);
+            if (hint.sqrMagnitude < 1e-6f) hint = Vector3.ProjectOnPlane(Vector3.right, worldDir);
+            Quaternion world = Quaternion.LookRotation(worldDir, hint);
             Quaternion local = Quaternion.LookRotation(localDir, up);
             return world * Quaternion.Inverse(local);
         }

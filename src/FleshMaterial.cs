@@ -81,14 +81,14 @@ namespace Dismemberment
             if (flesh != null)
                 return flesh;
             System.Random rng = new System.Random(4511);
-            float[] dusk = Noise(rng, 8);
+            float[] coarse = Noise(rng, 8);
             float[] fine = Noise(rng, 32);
             float[] vein = Noise(rng, 16);
             Color32[] pixels = new Color32[TextureSize * TextureSize];
             for (int v = 0; v < TextureSize; v++)
                 for (int u = 0; u < TextureSize; u++)
                 {
-                    float big = Sample(dusk, 8, u, v);
+                    float big = Sample(coarse, 8, u, v);
                     float small = Sample(fine, 32, u, v);
                     float grain = Sample(vein, 16, u, v);
                     float lift = 0.55f + 0.3f * big + 0.15f * small;

@@ -172,14 +172,14 @@ namespace Dismemberment
                     r.Loops++;
 
                     int[] rim = new int[loop.Count];
-                    int[] amb = new int[loop.Count];
+                    int[] backRim = new int[loop.Count];
                     for (int i = 0; i < loop.Count; i++)
                     {
                         SplitPoint sp = splitByWeld[loop[i]];
                         Vector2 uv = new Vector2(pts[i].x / k, pts[i].y / k);
                         rim[i] = Emit(input, build, r, sp.Pos, input.Normal,
                             new Vector4(u.x, u.y, u.z, 1f), uv, White, sp.Influences, 0);
-                        amb[i] = Emit(input, build, r, sp.Pos, -input.Normal,
+                        backRim[i] = Emit(input, build, r, sp.Pos, -input.Normal,
                             new Vector4(-u.x, -u.y, -u.z, 1f), uv, White, sp.Influences, 1);
                     }
 
@@ -187,7 +187,7 @@ namespace Dismemberment
                     {
                         int pa = tris[t], pb = tris[t + 1], pc = tris[t + 2];
                         capTris.Add(rim[pa]); capTris.Add(rim[pb]); capTris.Add(rim[pc]);
-                        capTris.Add(amb[pa]); capTris.Add(amb[pc]); capTris.Add(amb[pb]);
+                        capTris.Add(backRim[pa]); capTris.Add(backRim[pc]); capTris.Add(backRim[pb]);
                         r.CapTriangles += 2;
                     }
 
@@ -553,7 +553,7 @@ namespace Dismemberment
             // No bone on this side at all: keep the vertex's own weights rather than
             // invent a binding, and count it.
             result.Unseparated++;
-            var own2 = new List<Influence>(4);
+            var ownWeights = new List<Influence>(4);
             float total = 0f;
             for (int k = 0; k < influences.Length; k++)
             {
@@ -561,18 +561,18 @@ namespace Dismemberment
                 {
                     continue;
                 }
-                own2.Add(influences[k]);
+                ownWeights.Add(influences[k]);
                 total += influences[k].Weight;
             }
-            if (own2.Count == 0)
+            if (ownWeights.Count == 0)
             {
-                own2.Add(new Influence { Bone = 0, Weight = total = 1f });
+                ownWeights.Add(new Influence { Bone = 0, Weight = total = 1f });
             }
-            own2.Sort((x, y) => y.Weight.CompareTo(x.Weight));
-            build.Count.Add((byte)own2.Count);
-            for (int k = 0; k < own2.Count; k++)
+            ownWeights.Sort((x, y) => y.Weight.CompareTo(x.Weight));
+            build.Count.Add((byte)ownWeights.Count);
+            for (int k = 0; k < ownWeights.Count; k++)
             {
-                build.Weights.Add(new BoneWeight1 { boneIndex = own2[k].Bone, weight = own2[k].Weight / total });
+                build.Weights.Add(new BoneWeight1 { boneIndex = ownWeights[k].Bone, weight = ownWeights[k].Weight / total });
             }
             return index;
         }

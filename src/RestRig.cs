@@ -147,7 +147,7 @@ namespace Dismemberment
             // ---- the spine: root to the head, or else to the body furthest from the root -----
             // Among every body below the root, prefer anything named like a head; otherwise take
             // whichever body lies furthest from the root. Ties fall to the first one found.
-            int better = -1;
+            int head = -1;
             float bestReach = -1f;
             for (int b = 0; b < count; b++)
             {
@@ -161,14 +161,14 @@ namespace Dismemberment
                 if (reach > bestReach)
                 {
                     bestReach = reach;
-                    better = b;
+                    head = b;
                 }
             }
-            if (better < 0)
+            if (head < 0)
             {
                 return null;
             }
-            rig.HeadBody = better;
+            rig.HeadBody = head;
 
             List<int> spine = new List<int>();
             for (int body = rig.HeadBody; body >= 0; body = rig.BodyParent[body])

@@ -216,11 +216,11 @@ namespace Dismemberment
                     Seed = pending.Seed,
                     Living = true,
                 };
-                ZNetView czv = Reflect.NView(character);
-                if (czv != null && czv.IsValid())
-                    job.SourceKey = LimbIdentity.SourceKeyOf(czv.GetZDO().m_uid);
-                Rigidbody character_body = character.GetComponent<Rigidbody>();
-                job.Velocity = character_body != null ? character_body.linearVelocity : Vector3.zero;
+                ZNetView view = Reflect.NView(character);
+                if (view != null && view.IsValid())
+                    job.SourceKey = LimbIdentity.SourceKeyOf(view.GetZDO().m_uid);
+                Rigidbody body = character.GetComponent<Rigidbody>();
+                job.Velocity = body != null ? body.linearVelocity : Vector3.zero;
                 DisableColliders(liveBone);
                 job.Radius = SurfaceLocator.RadiusFor(info, pending.LiveBone, character);
                 ColliderBuffer.Clear();
