@@ -151,7 +151,7 @@ namespace Dismemberment
                 // Cap mesh stands in for the removed geometry so the stump does
                 // not show a hole.
                 if (!living && stumpParent != null)
-                    AttachCap(stumpParent, joint, Quaternion.LookRotation(outward), FallbackSeconds * radius, layer, info);
+                    AttachCap(stumpParent, joint, Quaternion.LookRotation(outward), radius * 1.4f, layer, info);
 
                 SpawnGuts(joint, outward, creatureScale,
                     DmConfig.GutsPerSever.Value + (head ? 1 : 0), layer, info, rng);
