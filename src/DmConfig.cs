@@ -117,149 +117,149 @@ namespace Dismemberment
         {
             file = config;
 
-            Enabled = B(General, "Enabled", true, "Master switch. Off = no wounds, no severs, nothing spawned.");
-            BloodTints = B(General, "BloodTints",
+            Enabled = Entry(General, "Enabled", true, "Master switch. Off = no wounds, no severs, nothing spawned.");
+            BloodTints = Entry(General, "BloodTints",
                 "Charred*=0.30,0.16,0.10;Draugr*=0.70,0.55,0.50",
                 "Blood colour multipliers per creature: pattern=r,g,b separated by ';'. "
                 + "Patterns are a prefab name, Prefix*, *Suffix or *contains* (case-insensitive). The first matching "
                 + "pattern wins; unlisted creatures keep the pack's red.");
 
-            EnableWounds = B(Wounds, "EnableWounds", true, "Cuts and deep cuts on creatures hit by slashing attacks.");
-            DeepCutThreshold = B(Wounds, "DeepCutThreshold", 0.5f,
+            EnableWounds = Entry(Wounds, "EnableWounds", true, "Cuts and deep cuts on creatures hit by slashing attacks.");
+            DeepCutThreshold = Entry(Wounds, "DeepCutThreshold", 0.5f,
                 "Health fraction AFTER the hit. Above it a hit leaves a cut; at or below it, a deep cut.",
                 new AcceptableValueRange<float>(0f, 1f));
-            MaxWoundsPerCreature = B(Wounds, "MaxWoundsPerCreature", 8,
+            MaxWoundsPerCreature = Entry(Wounds, "MaxWoundsPerCreature", 8,
                 "Wounds kept on one creature (and copied to its corpse). The oldest is reused once the cap is reached.",
                 new AcceptableValueRange<int>(1, 24));
-            WoundSizeMultiplier = B(Wounds, "WoundSizeMultiplier", 1f, "Scales every wound mark.",
+            WoundSizeMultiplier = Entry(Wounds, "WoundSizeMultiplier", 1f, "Scales every wound mark.",
                 new AcceptableValueRange<float>(0.25f, 4f));
-            PreciseSkinPlacement = B(Wounds, "PreciseSkinPlacement", true,
+            PreciseSkinPlacement = Entry(Wounds, "PreciseSkinPlacement", true,
                 "Bake readable creature meshes (at most once per creature per frame) to sit wounds exactly on the skin. "
                 + "Off = estimate the skin from the bone and the ragdoll collider sizes.");
-            WoundVisibleDistance = B(Wounds, "WoundVisibleDistance", 40f, "Metres from the camera. Hits farther away make no wound.",
+            WoundVisibleDistance = Entry(Wounds, "WoundVisibleDistance", 40f, "Metres from the camera. Hits farther away make no wound.",
                 new AcceptableValueRange<float>(5f, 200f));
-            KeepWoundsOnCorpse = B(Wounds, "KeepWoundsOnCorpse", true,
+            KeepWoundsOnCorpse = Entry(Wounds, "KeepWoundsOnCorpse", true,
                 "Copy a creature's wounds onto its ragdoll when it dies (same bones, same places).");
 
-            WoundsBleed = B(Wounds, "WoundsBleed", true,
+            WoundsBleed = Entry(Wounds, "WoundsBleed", true,
                 "Wounds slowly drip blood that falls and settles on the ground, tapering off over BleedSeconds. "
                 + "Deep cuts bleed faster.");
-            BleedRate = B(Wounds, "BleedRate", 1f,
+            BleedRate = Entry(Wounds, "BleedRate", 1f,
                 "Drops per second multiplier. 1 = about 0.6 drops/s from a cut and 1.5 from a deep cut when fresh.",
                 new AcceptableValueRange<float>(0f, 5f));
-            BleedSeconds = B(Wounds, "BleedSeconds", 30f,
+            BleedSeconds = Entry(Wounds, "BleedSeconds", 30f,
                 "How long a cut keeps dripping; deep cuts bleed twice as long. The drip slows down over this time.",
                 new AcceptableValueRange<float>(2f, 600f));
-            MaxBleedingWounds = B(Wounds, "MaxBleedingWounds", 24,
+            MaxBleedingWounds = Entry(Wounds, "MaxBleedingWounds", 24,
                 "Wounds dripping at once across the whole world. Past this the oldest stops dripping first.",
                 new AcceptableValueRange<int>(0, 128));
-            DripStainSeconds = B(Wounds, "DripStainSeconds", 900f,
+            DripStainSeconds = Entry(Wounds, "DripStainSeconds", 900f,
                 "Seconds a stain left by a landed drip stays (then it shrinks away). Drops landing on a recent "
                 + "stain grow it into a small pool.",
                 new AcceptableValueRange<float>(5f, 7200f));
-            MaxDripStains = B(Wounds, "MaxDripStains", 200,
+            MaxDripStains = Entry(Wounds, "MaxDripStains", 200,
                 "Drip stains in the world at once; past this the oldest is reused. 0 = drops leave no stain.",
                 new AcceptableValueRange<int>(0, 2000));
 
-            EnableDismemberment = B(Dismember, "EnableDismemberment", true,
+            EnableDismemberment = Entry(Dismember, "EnableDismemberment", true,
                 "Sever a limb or the head on a qualifying blow. A sever always kills the creature.");
-            DismemberThreshold = B(Dismember, "DismemberThreshold", 0.15f,
+            DismemberThreshold = Entry(Dismember, "DismemberThreshold", 0.15f,
                 "Health fraction AFTER the hit below which a qualifying blow severs. Killing blows count (they are below it).",
                 new AcceptableValueRange<float>(0f, 1f));
-            DismemberChance = B(Dismember, "DismemberChance", 1f, "Chance (0-1) that a qualifying blow actually severs.",
+            DismemberChance = Entry(Dismember, "DismemberChance", 1f, "Chance (0-1) that a qualifying blow actually severs.",
                 new AcceptableValueRange<float>(0f, 1f));
-            NeverDismemberTamed = B(Dismember, "NeverDismemberTamed", true,
+            NeverDismemberTamed = Entry(Dismember, "NeverDismemberTamed", true,
                 "Tamed creatures still get cuts, but never a sever (and so never a forced death).");
-            SeverImpulse = B(Dismember, "SeverImpulse", 3.5f, "Metres per second added to the severed limb along the blow.",
+            SeverImpulse = Entry(Dismember, "SeverImpulse", 3.5f, "Metres per second added to the severed limb along the blow.",
                 new AcceptableValueRange<float>(0f, 15f));
-            GutsPerSever = B(Dismember, "GutsPerSever", 2, "Flying gut chunks per sever (a head gets one more).",
+            GutsPerSever = Entry(Dismember, "GutsPerSever", 2, "Flying gut chunks per sever (a head gets one more).",
                 new AcceptableValueRange<int>(0, 8));
-            StumpSpurtSeconds = B(Dismember, "StumpSpurtSeconds", 2.5f, "Seconds the stump keeps spurting. 0 = no spurt.",
+            StumpSpurtSeconds = Entry(Dismember, "StumpSpurtSeconds", 2.5f, "Seconds the stump keeps spurting. 0 = no spurt.",
                 new AcceptableValueRange<float>(0f, 10f));
-            GroundPoolOnSever = B(Dismember, "GroundPoolOnSever", true,
+            GroundPoolOnSever = Entry(Dismember, "GroundPoolOnSever", true,
                 "Spread a blood pool on the ground under a sever. Skipped automatically when Crimson Blood is loaded "
                 + "(it already pools every kill).");
 
-            BodyCuts = B(Dismember, "BodyCuts", true,
+            BodyCuts = Entry(Dismember, "BodyCuts", true,
                 "A severing blow from a BodyCutSkills weapon can cut the body in two along the line of the swing "
                 + "(across the chest, the waist, a shoulder down to the hip...) instead of taking a limb or the head "
                 + "at a joint. Needs a creature with a ragdoll; Charred keep joint severs.");
-            BodyCutChance = B(Dismember, "BodyCutChance", 0.7f,
+            BodyCutChance = Entry(Dismember, "BodyCutChance", 0.7f,
                 "Share (0-1) of severing blows that cut across the body when they can; the rest take a limb or the head at a joint.",
                 new AcceptableValueRange<float>(0f, 1f));
-            BodyCutMaxTilt = B(Dismember, "BodyCutMaxTilt", 60f,
+            BodyCutMaxTilt = Entry(Dismember, "BodyCutMaxTilt", 60f,
                 "Steepest body cut, in degrees away from straight across the spine. Steeper swings are tilted back to this. 0 = always straight across.",
                 new AcceptableValueRange<float>(0f, 75f));
-            BodyCutImpulse = B(Dismember, "BodyCutImpulse", 2.5f,
+            BodyCutImpulse = Entry(Dismember, "BodyCutImpulse", 2.5f,
                 "Metres per second the severed part gets along the swing (plus a little off the cut).",
                 new AcceptableValueRange<float>(0f, 15f));
-            BodyCutCaps = B(Dismember, "BodyCutCaps", true, "Fill each cut face with flesh. Off = the halves are open shells.");
-            GutsPerBodyCut = B(Dismember, "GutsPerBodyCut", 3, "Flying gut chunks per body cut (needs the blood bundle).",
+            BodyCutCaps = Entry(Dismember, "BodyCutCaps", true, "Fill each cut face with flesh. Off = the halves are open shells.");
+            GutsPerBodyCut = Entry(Dismember, "GutsPerBodyCut", 3, "Flying gut chunks per body cut (needs the blood bundle).",
                 new AcceptableValueRange<int>(0, 10));
 
-            FullCreatures = B(Creatures, "FullCreatures", DefaultFullCreatures,
+            FullCreatures = Entry(Creatures, "FullCreatures", DefaultFullCreatures,
                 "Creatures (prefab names or patterns, comma separated) that get wounds and can be dismembered. "
                 + "A * matches any run of characters anywhere in a name (Troll*, *_Hildir*, Charred_*_Fader).");
-            CutsOnlyCreatures = B(Creatures, "CutsOnlyCreatures", DefaultCutsOnlyCreatures,
+            CutsOnlyCreatures = Entry(Creatures, "CutsOnlyCreatures", DefaultCutsOnlyCreatures,
                 "Creatures that get cuts and deep cuts but are never dismembered.");
-            NeverAffect = B(Creatures, "NeverAffect", DefaultNeverAffect,
+            NeverAffect = Entry(Creatures, "NeverAffect", DefaultNeverAffect,
                 "Creatures this mod never touches. Wins over both lists above. Players and bosses are always skipped.");
 
-            SlashSkills = B(Weapons, "SlashSkills", "Swords,Knives,Axes",
+            SlashSkills = Entry(Weapons, "SlashSkills", "Swords,Knives,Axes",
                 "Player weapon skills (Skills.SkillType names) whose slashing hits cut and dismember.");
-            BodyCutSkills = B(Weapons, "BodyCutSkills", "Swords,Axes",
+            BodyCutSkills = Entry(Weapons, "BodyCutSkills", "Swords,Axes",
                 "Weapon skills whose severing blows can cut across the body (BodyCuts). Knives only take limbs.");
-            NeverWoundSkills = B(Weapons, "NeverWoundSkills",
+            NeverWoundSkills = Entry(Weapons, "NeverWoundSkills",
                 "Clubs,Spears,Polearms,Bows,Crossbows,Unarmed,Pickaxes,ElementalMagic,BloodMagic",
                 "Player weapon skills that never leave a wound. Any other skill wounds only when slash is its "
                 + "largest physical damage.");
-            CreatureAttackersThatDismember = B(Weapons, "CreatureAttackersThatDismember",
+            CreatureAttackersThatDismember = Entry(Weapons, "CreatureAttackersThatDismember",
                 "Wolf,Wolf_cub,Fenring,Fenring_Cultist,Ulv,Bjorn,Unbjorn,Asksvin",
                 "Creatures whose natural weapons (claws, bites) can cut and dismember other creatures. Any physical damage counts.");
-            CreatureSlashAttacksCut = B(Weapons, "CreatureSlashAttacksCut", true,
+            CreatureSlashAttacksCut = Entry(Weapons, "CreatureSlashAttacksCut", true,
                 "A creature's hit on another creature leaves a cut (never a sever) when slash is its largest physical damage.");
 
-            SeveredLimbLifetimeSeconds = B(Limbs, "SeveredLimbLifetimeSeconds", 600f,
+            SeveredLimbLifetimeSeconds = Entry(Limbs, "SeveredLimbLifetimeSeconds", 600f,
                 "Real seconds a severed limb lies in the world before it shrinks away.",
                 new AcceptableValueRange<float>(5f, 7200f));
-            MaxSeveredLimbs = B(Limbs, "MaxSeveredLimbs", 12, "Severed limbs kept at once; the oldest goes first.",
+            MaxSeveredLimbs = Entry(Limbs, "MaxSeveredLimbs", 12, "Severed limbs kept at once; the oldest goes first.",
                 new AcceptableValueRange<int>(1, 64));
-            LimbDespawnDistance = B(Limbs, "LimbDespawnDistance", 150f,
+            LimbDespawnDistance = Entry(Limbs, "LimbDespawnDistance", 150f,
                 "A severed limb farther than this from the camera is removed.", new AcceptableValueRange<float>(20f, 1000f));
-            GutLifetimeSeconds = B(Limbs, "GutLifetimeSeconds", 30f,
+            GutLifetimeSeconds = Entry(Limbs, "GutLifetimeSeconds", 30f,
                 "Seconds a flying gut chunk stays before it shrinks away.", new AcceptableValueRange<float>(2f, 600f));
-            MaxGuts = B(Limbs, "MaxGuts", 20, "Gut chunks kept at once; the oldest goes first.",
+            MaxGuts = Entry(Limbs, "MaxGuts", 20, "Gut chunks kept at once; the oldest goes first.",
                 new AcceptableValueRange<int>(0, 100));
 
-            UseBloodPack = B(Fx, "UseBloodPack", true,
+            UseBloodPack = Entry(Fx, "UseBloodPack", true,
                 "Use the blood bundle (bradatro_bloodfx_v1) when it is installed. Off = plain fallback visuals even if it exists.");
-            SplashScale = B(Fx, "SplashScale", 1f, "Scales the sever blood burst and stump spurt.",
+            SplashScale = Entry(Fx, "SplashScale", 1f, "Scales the sever blood burst and stump spurt.",
                 new AcceptableValueRange<float>(0.1f, 4f));
-            MaxActiveSplashes = B(Fx, "MaxActiveSplashes", 12, "Bursts and spurts playing at once; the oldest is recycled.",
+            MaxActiveSplashes = Entry(Fx, "MaxActiveSplashes", 12, "Bursts and spurts playing at once; the oldest is recycled.",
                 new AcceptableValueRange<int>(1, 64));
-            GroundPoolLifetimeSeconds = B(Fx, "GroundPoolLifetimeSeconds", 120f,
+            GroundPoolLifetimeSeconds = Entry(Fx, "GroundPoolLifetimeSeconds", 120f,
                 "Seconds a ground pool stays before fading out.", new AcceptableValueRange<float>(5f, 1800f));
-            MaxGroundPools = B(Fx, "MaxGroundPools", 8, "Ground pools kept at once; the oldest is recycled.",
+            MaxGroundPools = Entry(Fx, "MaxGroundPools", 8, "Ground pools kept at once; the oldest is recycled.",
                 new AcceptableValueRange<int>(1, 64));
 
-            EnableCarrying = B(Carrying, "EnableCarrying", true,
+            EnableCarrying = Entry(Carrying, "EnableCarrying", true,
                 "A severed limb that has come to rest can be picked up (E on it, or PickUpKey), carried in the hand, "
                 + "thrown (attack) and dropped (E on nothing, or R). Other players with the mod see it; the server "
                 + "needs nothing.");
-            PickUpKey = B(Carrying, "PickUpKey", new KeyboardShortcut(KeyCode.P),
+            PickUpKey = Entry(Carrying, "PickUpKey", new KeyboardShortcut(KeyCode.P),
                 "Picks up the severed limb under the crosshair, like E. With anything else under the crosshair it "
                 + "drops the limb you carry. The Dead Remain's own PickUpKey only acts on carcasses, so the two can "
                 + "share a key.");
-            ThrowSpeed = B(Carrying, "ThrowSpeed", 10f,
+            ThrowSpeed = Entry(Carrying, "ThrowSpeed", 10f,
                 "Metres per second a thrown limb of 1 kg leaves the hand (plus your own speed). Heavier limbs go "
                 + "slower (divided by the square root of the mass); big two-handed parts at 60 %.",
                 new AcceptableValueRange<float>(2f, 30f));
-            CarryHeavyLimbsTwoHanded = B(Carrying, "CarryHeavyLimbsTwoHanded", true,
+            CarryHeavyLimbsTwoHanded = Entry(Carrying, "CarryHeavyLimbsTwoHanded", true,
                 "Limbs 1.1 m long or more (a fuling berserker's arm) are carried across both arms in front of the "
                 + "chest. Off = always hanging from the right hand.");
 
-            VerboseLogging = B(Debug, "VerboseLogging", false, "Extra log lines while testing.");
-            LogSeverEvents = B(Debug, "LogSeverEvents", false,
+            VerboseLogging = Entry(Debug, "VerboseLogging", false, "Extra log lines while testing.");
+            LogSeverEvents = Entry(Debug, "LogSeverEvents", false,
                 "One '[dm]' info line per wound, sever and ragdoll apply in LogOutput.log (for scripted tests).");
 
             Reparse();
@@ -364,7 +364,7 @@ namespace Dismemberment
         // Explicit Order values paint the settings window top to bottom in the order the entries are
         // declared here (which is also how the config file is laid out); declaration order alone is
         // not kept by the window's own sort.
-        private static ConfigEntry<T> B<T>(string section, string key, T value, string description, AcceptableValueBase range = null)
+        private static ConfigEntry<T> Entry<T>(string section, string key, T value, string description, AcceptableValueBase range = null)
         {
             return file.Bind(section, key, value, new ConfigDescription(description, range,
                 new ConfigurationManagerAttributes { Order = 1000 - order++ }));
