@@ -77,7 +77,7 @@ namespace Dismemberment.Tests
         }
 
         [Fact]
-        public void Job20_SeveredLimbsFallComeToRestAndShrinkAwayAfterTheirLifetime()
+        public void SeveredLimbsFallComeToRestAndShrinkAwayAfterTheirLifetime()
         {
             SeveredLimb limb = SeverArm();
             Assert.NotNull(limb);
@@ -150,7 +150,7 @@ namespace Dismemberment.Tests
         }
 
         [Fact]
-        public void Job7_DmPickupHangsTheLimbFromTheRightHandInTheCarryStance()
+        public void DmPickupHangsTheLimbFromTheRightHandInTheCarryStance()
         {
             SeveredLimb limb = SeverArm();
             Player player = Game.Player;
@@ -172,7 +172,7 @@ namespace Dismemberment.Tests
         }
 
         [Fact]
-        public void Job8_DmDropPutsTheLimbDownAndEndsTheStance()
+        public void DmDropPutsTheLimbDownAndEndsTheStance()
         {
             SeveredLimb limb = SeverArm();
             Assert.Contains("You carry nothing.", Game.Run("dm_drop"));
@@ -190,7 +190,7 @@ namespace Dismemberment.Tests
         }
 
         [Fact]
-        public void Job9_DmThrowLetsGoAtTheGesturesImpactAtThrowSpeedAndTheLimbLands()
+        public void DmThrowLetsGoAtTheGesturesImpactAtThrowSpeedAndTheLimbLands()
         {
             SeveredLimb limb = SeverArm();
             Game.Run("dm_pickup", "wait 0.5");
@@ -210,7 +210,7 @@ namespace Dismemberment.Tests
         }
 
         [Fact]
-        public void Job21_UsePickUpKeyHideEquipAndAttackCarryDropAndThrow()
+        public void UsePickUpKeyHideEquipAndAttackCarryDropAndThrow()
         {
             SeveredLimb limb = SeverArm();
             try
@@ -240,7 +240,7 @@ namespace Dismemberment.Tests
         }
 
         [Fact]
-        public void Job25_IsLocalPlayerCarryingFollowsTheCarry()
+        public void IsLocalPlayerCarryingFollowsTheCarry()
         {
             SeverArm();
             Assert.False(DismembermentApi.IsLocalPlayerCarrying());
@@ -313,7 +313,7 @@ namespace Dismemberment.Tests
         }
 
         [Fact]
-        public void Job22_APeerPlayersHoldShowsItsLimbInItsHandAndItsReleaseReplaysTheThrow()
+        public void APeerPlayersHoldShowsItsLimbInItsHandAndItsReleaseReplaysTheThrow()
         {
             SeveredLimb limb = SeverArm();
             Player peer = Game.Session.World.AddPeerPlayer(new Vector3(3f, 0f, 0f));
@@ -378,7 +378,7 @@ namespace Dismemberment.Tests
         }
 
         [Fact]
-        public void Job26_WithTheDeadRemainALimbIsTiedToItsCarcassAndUntiedWhenPickedUp()
+        public void WithTheDeadRemainALimbIsTiedToItsCarcassAndUntiedWhenPickedUp()
         {
             Chainloader.RegisterLoaded(Compat.DeadRemainGuid);
             TheDeadRemain.DeadRemainApi.Present = true;
