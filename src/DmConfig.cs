@@ -322,8 +322,7 @@ namespace Dismemberment
             skill = 0;
             try
             {
-                object parsed = Enum.Parse(typeof(Skills.SkillType), name, true);
-                skill = (Skills.SkillType)parsed;
+                skill = (Skills.SkillType)Enum.Parse(typeof(Skills.SkillType), name, true);
                 return true;
             }
             catch { return false; }
