@@ -247,9 +247,9 @@ namespace Dismemberment
                 {
                     text.Append("  IB target=").Append(ib.target).Append(" stride=").Append(ib.stride)
                         .Append(" count=").Append(ib.count).Append(" format=").Append(mesh.indexFormat);
-                    int[] data = new int[4];
+                    Array data = mesh.indexFormat == IndexFormat.UInt16 ? (Array)new ushort[4] : new int[4];
                     ib.GetData(data);
-                    text.Append(" data=").Append(data[0]).Append(' ').Append(data[1]).Append(' ').Append(data[2]).Append(' ').Append(data[3]).Append('\n');
+                    text.Append(" data=").Append(data.GetValue(0)).Append(' ').Append(data.GetValue(1)).Append(' ').Append(data.GetValue(2)).Append(' ').Append(data.GetValue(3)).Append('\n');
                 }
             }
             catch (Exception ex)
